@@ -72,6 +72,7 @@ namespace com.garrarel.snowstorm.rpc
             if (!AttributeByKind.TryGetValue(kind, out attributeType))
                 return;
 
+            string name = (string)message["name"];
             JToken data = message["data"];
             BaseModule[] modules;
             lock (_modules)
@@ -82,7 +83,7 @@ namespace com.garrarel.snowstorm.rpc
                 foreach (MethodInfo method in module.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                 {
                     RPCAttribute attribute = (RPCAttribute)Attribute.GetCustomAttribute(method, attributeType);
-                    if (attribute == null || attribute.Name != (string)message["name"])
+                    if (attribute == null || attribute.Name != name)
                         continue;
 
                     ParameterInfo[] parameters = method.GetParameters();
