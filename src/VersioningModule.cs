@@ -182,8 +182,10 @@ namespace com.garrarel.snowstorm.core.module.versioning
             Log.Fatal("Failed to request template version # from server :: {0}", exception);
             // The whole queue fails together, because every waiting caller depends on this single
             // GetVersion request.
-            NotifyLoadComplete(QueuedLoadingStates, false);
+            // Emptied before notifying, so a callback's new request is queued and served.
+            var toNotify = QueuedLoadingStates.ToList();
             QueuedLoadingStates.Clear();
+            NotifyLoadComplete(toNotify, false);
         }
 
         [NotificationAttribute("HotReloadIncoming")]
@@ -333,8 +335,9 @@ namespace com.garrarel.snowstorm.core.module.versioning
 
         protected virtual void OnTemplateLoadComplete(bool success)
         {
-            NotifyLoadComplete(QueuedLoadingStates, success);
+            var toNotify = QueuedLoadingStates.ToList();
             QueuedLoadingStates.Clear();
+            NotifyLoadComplete(toNotify, success);
 
             // The initial load unlocks only if the lock is held, because a first load may run with
             // no hot reload in progress.

@@ -119,13 +119,16 @@ public class VersioningModuleTests
     public void VersionErrorFailsEveryQueuedCallerAndEmptiesTheQueue()
     {
         VersioningModule module = Start(Cdn, null);
-        TaskCompletionSource<bool> first = new TaskCompletionSource<bool>(), second = new TaskCompletionSource<bool>();
-        module.RequestVersionAndLoadCensusAndTemplates(s => first.TrySetResult(s));
+        TaskCompletionSource<bool> first = new TaskCompletionSource<bool>(), second = new TaskCompletionSource<bool>(), retried = new TaskCompletionSource<bool>();
+        module.RequestVersionAndLoadCensusAndTemplates(s =>
+        {
+            first.TrySetResult(s);
+            module.RequestVersionAndLoadCensusAndTemplates(r => retried.TrySetResult(r));
+        });
         module.RequestVersionAndLoadCensusAndTemplates(s => second.TrySetResult(s));
         Assert.False(Wait(first));
         Assert.False(Wait(second));
-
-        Assert.False(Load(module, new List<string>()));
+        Assert.False(Wait(retried));
         Assert.Equal(2, _server.Requests);
     }
 
@@ -212,12 +215,16 @@ public class VersioningModuleTests
         Directory.CreateDirectory(Path.Combine(folder, "versioning/V1"));
         Directory.CreateDirectory(Path.Combine(folder, "templates/V1"));
         File.WriteAllText(Path.Combine(folder, "versioning/V1/census.json"), "[{");
-        Assert.False(Load(Start(folder, 1), new List<string>()));
+        VersioningModule module = Start(folder, 1);
+        TaskCompletionSource<bool> retried = new TaskCompletionSource<bool>();
+        module.RequestVersionAndLoadCensusAndTemplates(s => module.RequestVersionAndLoadCensusAndTemplates(r => retried.TrySetResult(r)));
+        Assert.False(Wait(retried));
+        Assert.Equal(2, _server.Requests);
         Assert.Empty(Census);
 
         File.Copy(Path.Combine(Cdn, "versioning/V1/census.json"), Path.Combine(folder, "versioning/V1/census.json"), true);
         File.Copy(Path.Combine(Cdn, "templates/V1/sword.json"), Path.Combine(folder, "templates/V1/sword.json"));
-        VersioningModule module = Start(folder, 1);
+        module = Start(folder, 1);
         List<string> loaded = new List<string>();
         Assert.False(Load(module, loaded));
         Assert.Equal(new[] { "sword" }, loaded);
