@@ -201,9 +201,14 @@ namespace com.garrarel.snowstorm.core.module.versioning
         [NotificationAttribute("NewVersionPushed")]
         protected virtual void OnNewVersionPushedNotification(int newCensusVersion)
         {
-            // Assumes a version response has already been received; LastReceivedVersionData is
-            // null before the first GetVersion reply and after CancelCurrentTemplateLoading, so
-            // this line would throw then.
+            // LastReceivedVersionData is null before the first GetVersion reply and after
+            // CancelCurrentTemplateLoading: the pending or a new GetVersion reply loads the pushed version.
+            if (LastReceivedVersionData == null)
+            {
+                if (QueuedLoadingStates.Count == 0)
+                    GetTemplateVersion();
+                return;
+            }
             LastReceivedVersionData.version = newCensusVersion;
 
             // A version received while the server cache was Locked skipped loading, so this push

@@ -206,6 +206,10 @@ public class VersioningModuleTests
         Assert.True(Load(module, loaded));
         Assert.Equal(new[] { "shield" }, loaded);
         Assert.False(cancelled.Task.IsCompleted);
+
+        module.CancelCurrentTemplateLoading();
+        _server.Push(2);
+        Assert.True(SpinWait.SpinUntil(() => Templates.ContainsKey("potion") && !_connection.RPCLock.IsLocked, 10000));
     }
 
     [Fact]
