@@ -220,8 +220,13 @@ public class VersioningModuleTests
         Directory.CreateDirectory(Path.Combine(folder, "templates/V1"));
         File.WriteAllText(Path.Combine(folder, "versioning/V1/census.json"), "[{");
         VersioningModule module = Start(folder, 1);
-        TaskCompletionSource<bool> retried = new TaskCompletionSource<bool>();
-        module.RequestVersionAndLoadCensusAndTemplates(s => module.RequestVersionAndLoadCensusAndTemplates(r => retried.TrySetResult(r)));
+        TaskCompletionSource<bool> first = new TaskCompletionSource<bool>(), retried = new TaskCompletionSource<bool>();
+        module.RequestVersionAndLoadCensusAndTemplates(s =>
+        {
+            first.TrySetResult(s);
+            module.RequestVersionAndLoadCensusAndTemplates(r => retried.TrySetResult(r));
+        });
+        Assert.False(Wait(first));
         Assert.False(Wait(retried));
         Assert.Equal(2, _server.Requests);
         Assert.Empty(Census);
