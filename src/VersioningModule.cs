@@ -280,10 +280,7 @@ namespace com.garrarel.snowstorm.core.module.versioning
                                         var templatesToLoad = itemsToLoad.Where(ci => ci.CensusItemType == "TEMPLATE");
                                         RaiseNewOrUpdatedCensusItemsReady(itemsToLoad);
 
-                                        // The cast requires the configured TemplateLoader to also
-                                        // be a CensusItemLoader<Template>; otherwise this throws
-                                        // inside the census callback.
-                                        CurrentLoadingState = ((CensusItemLoader<Template>)TemplateLoader).Load(templatesToLoad, JsonLoader, loadState =>
+                                        CurrentLoadingState = TemplateLoader.Load(templatesToLoad, JsonLoader, loadState =>
                                         {
                                             if (loadState.Success)
                                             {
