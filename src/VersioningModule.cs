@@ -271,11 +271,10 @@ namespace com.garrarel.snowstorm.core.module.versioning
                                             return;
                                         }
 
-                                        var filteredCensusItems = censusCache.Cache.Values;
                                         // Only items whose id is new or whose version went up are
                                         // loaded, e.g. old {A:3, B:5} and new {A:4, B:5, C:1}
                                         // yields A and C.
-                                        var itemsToLoad = FilterNewAndAddedCensusItems(oldCensusItems, filteredCensusItems).ToList();
+                                        var itemsToLoad = FilterNewAndAddedCensusItems(oldCensusItems, censusCache.Cache.Values).ToList();
 
                                         var templatesToLoad = itemsToLoad.Where(ci => ci.CensusItemType == "TEMPLATE");
                                         RaiseNewOrUpdatedCensusItemsReady(itemsToLoad);
